@@ -447,9 +447,9 @@ namespace MergeHtml
            
             if (item.menuItems == null || item.menuItems.Count==0)
             {
-                // The Url uses forward slashes; they are turned into backslashes before being
-                // combined with the language folder.
-                var filePath = Path.Combine(path, item.Url.Replace("/","\\"), FileName);
+                // The Url uses forward slashes; they are turned into the platform's separator
+                // before being combined with the language folder.
+                var filePath = Path.Combine(path, item.Url.Replace('/', Path.DirectorySeparatorChar), FileName);
 
                 if (File.Exists(filePath))
                 {

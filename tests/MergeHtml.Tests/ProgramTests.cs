@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using HtmlAgilityPack;
+using Xunit;
+
+namespace MergeHtml.Tests
+{
+    public class ProgramTests
+    {
+        static readonly string Sample = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../sample"));
+        static readonly string Docs = Path.Combine(Sample, "docs");
+
+        static string[] Args(string pdfTool) => new[] { "--filepath", Docs, "--configpath", Path.Combine(Sample, "config.json"),
+            "--mainpage", "index.html", "--toc", Path.Combine(Sample, "toc"), "--pdftool", pdfTool };
+
+        static void RunMain(string[] args) => typeof(MenuItem).Assembly.EntryPoint.Invoke(null, new object[] { args });
+
+        [Fact]
+        public void MergeWritesOneCleanedDocumentPerLanguage()
+        {
+            RunMain(Args("/bin/true"));
+
+            foreach (var (prefix, folder, group) in new[] { ("DE_", "", "Einrichtung"), ("IT_", "it", "Configurazione"), ("FR_", "fr", "Mise en service") })
+            {
+                var html = new HtmlDocument();
+                html.Load(Path.Combine(AppContext.BaseDirectory, prefix + "Handbuch.html"));
+                var root = html.DocumentNode;
+                foreach (var gone in new[] { "//div[@id='headermenu']", "//div[@id='sidemenu']", "//div[@id='footer']",
+                    "//script", "//style", "//meta", "//link[@href='site.css']", "//code", "//h4" })
+                    Assert.Null(root.SelectSingleNode(gone));
+                Assert.NotNull(root.SelectSingleNode("//head/link[@rel='stylesheet'][@href='PdfStyle.css']"));
+                Assert.Equal(group, Assert.Single(root.SelectNodes("//h1")).InnerText);
+
+                var page = Assert.Single(root.SelectNodes("//div[@id='pageContent']/div"));
+                Assert.Equal("#" + page.Id, root.SelectSingleNode("//a").GetAttributeValue("href", null));
+                Assert.NotNull(page.SelectSingleNode("h2/following-sibling::h3"));
+                Assert.Equal("dotnet run", page.SelectSingleNode("div[@class='code']").InnerText);
+                Assert.Equal("file:///" + Path.Combine(Docs, folder) + "/bilder/Uebersicht.png",
+                    page.SelectSingleNode("img").GetAttributeValue("src", null));
+            }
+        }
+
+        [Fact]
+        public void GermanCharactersAreReplacedLoweredOrWithTheirCase()
+        {
+            Assert.Equal("aeoeuess-aeoeue", Program.ReplaceSpecialGermanCharactersForFilename("äöüß-ÄÖÜ"));
+            Assert.Equal("aeoeuess-AeOeUe", Program.ReplaceSpecialGermanCharactersForFilename("äöüß-ÄÖÜ", false));
+        }
+    }
+}
