@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using System.Xml.Xsl;
 using HtmlAgilityPack;
 using Xunit;
 
@@ -38,6 +42,35 @@ namespace MergeHtml.Tests
                 Assert.Equal("file:///" + Path.Combine(Docs, folder) + "/bilder/Uebersicht.png",
                     page.SelectSingleNode("img").GetAttributeValue("src", null));
             }
+        }
+
+        [Fact]
+        public void PdfToolWritesOnePdfPerLanguage()
+        {
+            var pdfs = new[] { "DE_", "IT_", "FR_" }.Select(prefix => Path.Combine(AppContext.BaseDirectory, prefix + "Handbuch.pdf")).ToList();
+            pdfs.ForEach(File.Delete);
+            static bool IsPdf(string pdf) => File.Exists(pdf) && File.ReadAllText(pdf) is var text && text.StartsWith("%PDF") && text.TrimEnd().EndsWith("%%EOF");
+
+            RunMain(Args(Path.Combine(Sample, "../../stubs/wkhtmltopdf")));
+
+            for (var waited = 0; waited < 60 && !pdfs.All(IsPdf); waited++)
+                Thread.Sleep(1000);
+            Assert.All(pdfs, pdf => Assert.True(IsPdf(pdf), pdf));
+        }
+
+        [Fact]
+        public void TocStyleListsTheOutlineWithLinksAndPages()
+        {
+            var xsl = new XslCompiledTransform();
+            xsl.Load(Path.Combine(AppContext.BaseDirectory, "tocStyle.xsl"));
+            var toc = new StringWriter();
+            xsl.Transform(XmlReader.Create(new StringReader("<outline xmlns='http://wkhtmltopdf.org/outline'><item title='Handbuch' page='1'>"
+                + "<item title='Einrichtung' page='2' link='#a'><item title='Installation' page='3' link='#b'/></item></item></outline>")), null, toc);
+
+            var root = new HtmlDocument();
+            root.LoadHtml(toc.ToString());
+            Assert.Equal("Handbuch", root.DocumentNode.SelectSingleNode("//h1").InnerText);
+            Assert.Equal("Installation 3", root.DocumentNode.SelectSingleNode("//ul/li/ul/li[a[@href='#b']]").InnerText.Trim());
         }
 
         [Fact]
