@@ -25,7 +25,7 @@ namespace MergeHtml
             var p = Parser.Default.ParseArguments<Options>(args)
             .WithParsed(o => options = o);
 
-            bool success = true;
+            bool success = options != null;
 
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
             String ElasticJSON = string.Empty;
@@ -84,7 +84,7 @@ namespace MergeHtml
 
                 if (string.IsNullOrEmpty(options.PDFTool))
                 {
-                    Console.WriteLine("toc file must be set");
+                    Console.WriteLine("pdf tool must be set");
                     success = false;
                 }
                 else
@@ -556,7 +556,7 @@ namespace MergeHtml
         [Option("toc", HelpText = "the toc file", Required = true)]
         public string TocFile { get; set; }
 
-        [Option("pdftool", HelpText = "the toc file", Required = true)]
+        [Option("pdftool", HelpText = "the pdf tool", Required = true)]
         public string PDFTool { get; set; }
     }
 

@@ -74,6 +74,24 @@ namespace MergeHtml.Tests
         }
 
         [Fact]
+        public void CommandLineErrorsEndWithoutException()
+        {
+            var stdout = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                RunMain(Args(""));
+                RunMain(new string[0]);
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+            Assert.Contains("pdf tool must be set", output.ToString());
+        }
+
+        [Fact]
         public void GermanCharactersAreReplacedLoweredOrWithTheirCase()
         {
             Assert.Equal("aeoeuess-aeoeue", Program.ReplaceSpecialGermanCharactersForFilename("äöüß-ÄÖÜ"));
