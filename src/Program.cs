@@ -111,9 +111,9 @@ namespace MergeHtml
                 
                 var xlsPath=Path.Combine(baseDir, "tocStyle.xsl");
                 // The {0} and {1} placeholders are the input HTML and the output PDF; {2} is the
-                // XSL used for the generated table of contents. The paths are not quoted, so paths
-                // containing spaces would be split into separate arguments.
-                var processArgument = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet {2}  {0} {1}", newHTMLPath, newPdfPath, xlsPath);
+                // XSL used for the generated table of contents. The paths are quoted, so paths
+                // containing spaces stay one argument each.
+                var processArgument = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newHTMLPath, newPdfPath, xlsPath);
                 // The converter is started without waiting for it. The three language runs can
                 // overlap, and this program may exit before the PDFs exist.
                 System.Diagnostics.Process.Start(options.PDFTool, processArgument);
@@ -125,7 +125,7 @@ namespace MergeHtml
 
                 var newItPdfPath = Path.Combine(baseDir, "IT_" + ElasticPDF);
 
-                var processArgumentIt = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet {2}  {0} {1}", newITHTMLPath, newItPdfPath, xlsPath);
+                var processArgumentIt = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newITHTMLPath, newItPdfPath, xlsPath);
                 System.Diagnostics.Process.Start(options.PDFTool, processArgumentIt);
 
 
@@ -136,7 +136,7 @@ namespace MergeHtml
 
                 var newFrPdfPath = Path.Combine(baseDir, "FR_" + ElasticPDF);
 
-                var processArgumentFr = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet {2}  {0} {1}", newFRHTMLPath, newFrPdfPath, xlsPath);
+                var processArgumentFr = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newFRHTMLPath, newFrPdfPath, xlsPath);
                 System.Diagnostics.Process.Start(options.PDFTool, processArgumentFr);
 
             }
@@ -394,7 +394,8 @@ namespace MergeHtml
         }
 
         /// <summary>
-        /// Turns page links into in-document anchors that match the ids set in ReadTocFiles. The
+        /// Turns page links into in-document anchors that match the ids set in ReadTocFiles; links
+        /// with a scheme, such as http: or mailto:, and fragment links are kept as they are. The
         /// query string is cut off, dots are dropped and slashes become underscores. For example,
         /// "/a/b.html?x=1" becomes "#grafik_products_a_bhtml". The absolute "//a" path matches
         /// anchors anywhere in the document, not only under node.
@@ -407,7 +408,7 @@ namespace MergeHtml
                 foreach (var anchorNode in anchorNodes)
                 {
                     var path1 = anchorNode.GetAttributeValue("href", null);
-                    if (path1 != null)
+                    if (path1 != null && !path1.StartsWith("#") && !path1.Contains(":"))
                     {
                         path1=path1.Split('?').First()??path1;
                         anchorNode.SetAttributeValue("href", "#grafik_products"+ path1.Replace(".","").Replace("/","_"));
@@ -447,9 +448,9 @@ namespace MergeHtml
            
             if (item.menuItems == null || item.menuItems.Count==0)
             {
-                // The Url uses forward slashes; they are turned into the platform's separator
-                // before being combined with the language folder.
-                var filePath = Path.Combine(path, item.Url.Replace('/', Path.DirectorySeparatorChar), FileName);
+                // The Url uses forward slashes; a leading one is dropped and the rest are turned into
+                // the platform's separator before being combined with the language folder.
+                var filePath = Path.Combine(path, item.Url.TrimStart('/').Replace('/', Path.DirectorySeparatorChar), FileName);
 
                 if (File.Exists(filePath))
                 {

@@ -27,7 +27,7 @@ namespace MergeHtml.Tests
             foreach (var (prefix, folder, group) in new[] { ("DE_", "", "Einrichtung"), ("IT_", "it", "Configurazione"), ("FR_", "fr", "Mise en service") })
             {
                 var html = new HtmlDocument();
-                html.Load(Path.Combine(AppContext.BaseDirectory, prefix + "Handbuch.html"));
+                html.Load(Path.Combine(AppContext.BaseDirectory, prefix + "Mein Handbuch.html"));
                 var root = html.DocumentNode;
                 foreach (var gone in new[] { "//div[@id='headermenu']", "//div[@id='sidemenu']", "//div[@id='footer']",
                     "//script", "//style", "//meta", "//link[@href='site.css']", "//code", "//h4" })
@@ -47,7 +47,7 @@ namespace MergeHtml.Tests
         [Fact]
         public void PdfToolWritesOnePdfPerLanguage()
         {
-            var pdfs = new[] { "DE_", "IT_", "FR_" }.Select(prefix => Path.Combine(AppContext.BaseDirectory, prefix + "Handbuch.pdf")).ToList();
+            var pdfs = new[] { "DE_", "IT_", "FR_" }.Select(prefix => Path.Combine(AppContext.BaseDirectory, prefix + "Mein Handbuch.pdf")).ToList();
             pdfs.ForEach(File.Delete);
             static bool IsPdf(string pdf) => File.Exists(pdf) && File.ReadAllText(pdf) is var text && text.StartsWith("%PDF") && text.TrimEnd().EndsWith("%%EOF");
 
