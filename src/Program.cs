@@ -28,8 +28,8 @@ namespace MergeHtml
             bool success = options != null;
 
             var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            String ElasticJSON = string.Empty;
-            String ElasticPDF = string.Empty;
+            String tocFileName = string.Empty;
+            String pdfFileName = string.Empty;
             if (options != null)
             {
                 if (string.IsNullOrEmpty(options.ConfigPath))
@@ -45,15 +45,15 @@ namespace MergeHtml
                     options.ConfigPath = Path.GetFullPath(fn);
                     // The lines are joined without separators before being parsed as JSON. This
                     // works because JSON does not need line breaks.
-                    var tocList = File.ReadLines(options.ConfigPath).ToList();
-                    var jsonConfig = string.Concat(tocList);
-                    var confiItem = JsonConvert.DeserializeObject<ConfigItem>(jsonConfig);
+                    var configLines = File.ReadLines(options.ConfigPath).ToList();
+                    var jsonConfig = string.Concat(configLines);
+                    var configItem = JsonConvert.DeserializeObject<ConfigItem>(jsonConfig);
 
                     // The product name sets the HTML, PDF and TOC file names. When it is missing,
                     // "NoProductSet" is used.
-                    options.OutputName = (confiItem?.Product ?? "NoProductSet") + ".html";
-                    ElasticPDF = (confiItem?.Product ?? "NoProductSet") + ".pdf";
-                    ElasticJSON = (confiItem?.Product ?? "NoProductSet") + ".json";
+                    options.OutputName = (configItem?.Product ?? "NoProductSet") + ".html";
+                    pdfFileName = (configItem?.Product ?? "NoProductSet") + ".pdf";
+                    tocFileName = (configItem?.Product ?? "NoProductSet") + ".json";
                 }
 
                 if (string.IsNullOrEmpty(options.FilePath))
@@ -78,8 +78,8 @@ namespace MergeHtml
                 {
                     // TocFile is treated as a folder. The file read from it is "<product>.json",
                     // which depends on the config having been read first.
-                    var ToCFile = Path.Combine(baseDir, options.TocFile, ElasticJSON);
-                    options.TocFile = Path.GetFullPath(ToCFile);
+                    var tocFilePath = Path.Combine(baseDir, options.TocFile, tocFileName);
+                    options.TocFile = Path.GetFullPath(tocFilePath);
                 }
 
                 if (string.IsNullOrEmpty(options.PDFTool))
@@ -89,8 +89,8 @@ namespace MergeHtml
                 }
                 else
                 {
-                    var ToCFile = Path.Combine(baseDir, options.PDFTool);
-                    options.PDFTool = Path.GetFullPath(ToCFile);
+                    var pdfToolPath = Path.Combine(baseDir, options.PDFTool);
+                    options.PDFTool = Path.GetFullPath(pdfToolPath);
                 }
             }
 
@@ -98,8 +98,8 @@ namespace MergeHtml
             if (success)
             {
                 // The TOC is a JSON array of MenuItem; its order gives the order of the chapters.
-                var tocList = File.ReadLines(options.TocFile).ToList();
-                var jsonMenuitems = string.Concat(tocList);
+                var tocLines = File.ReadLines(options.TocFile).ToList();
+                var jsonMenuitems = string.Concat(tocLines);
                 var toc = JsonConvert.DeserializeObject<List<MenuItem>>(jsonMenuitems);
 
                 var docHtml = CreateHtmlDocument(Language.de, toc, options);
@@ -107,13 +107,13 @@ namespace MergeHtml
                 var newHTMLPath = Path.Combine(baseDir, "DE_" + options.OutputName);
                 docHtml.Save(newHTMLPath);
 
-                var newPdfPath = Path.Combine(baseDir, "DE_"+ElasticPDF);
+                var newPdfPath = Path.Combine(baseDir, "DE_"+pdfFileName);
                 
-                var xlsPath=Path.Combine(baseDir, "tocStyle.xsl");
+                var xslPath=Path.Combine(baseDir, "tocStyle.xsl");
                 // The {0} and {1} placeholders are the input HTML and the output PDF; {2} is the
                 // XSL used for the generated table of contents. The paths are quoted, so paths
                 // containing spaces stay one argument each.
-                var processArgument = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newHTMLPath, newPdfPath, xlsPath);
+                var processArgument = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newHTMLPath, newPdfPath, xslPath);
                 // The converter is started without waiting for it. The three language runs can
                 // overlap, and this program may exit before the PDFs exist.
                 System.Diagnostics.Process.Start(options.PDFTool, processArgument);
@@ -123,9 +123,9 @@ namespace MergeHtml
                 var newITHTMLPath = Path.Combine(baseDir, "IT_" + options.OutputName);
                 docItHtml.Save(newITHTMLPath);
 
-                var newItPdfPath = Path.Combine(baseDir, "IT_" + ElasticPDF);
+                var newItPdfPath = Path.Combine(baseDir, "IT_" + pdfFileName);
 
-                var processArgumentIt = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newITHTMLPath, newItPdfPath, xlsPath);
+                var processArgumentIt = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newITHTMLPath, newItPdfPath, xslPath);
                 System.Diagnostics.Process.Start(options.PDFTool, processArgumentIt);
 
 
@@ -134,9 +134,9 @@ namespace MergeHtml
                 var newFRHTMLPath = Path.Combine(baseDir, "FR_" + options.OutputName);
                 docFrHtml.Save(newFRHTMLPath);
 
-                var newFrPdfPath = Path.Combine(baseDir, "FR_" + ElasticPDF);
+                var newFrPdfPath = Path.Combine(baseDir, "FR_" + pdfFileName);
 
-                var processArgumentFr = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newFRHTMLPath, newFrPdfPath, xlsPath);
+                var processArgumentFr = string.Format("-L 10mm -R 10mm -T 10mm -B 10mm --footer-right [page]/[topage] --enable-local-file-access --footer-font-size 9 --outline-depth 2 --encoding utf8 toc --xsl-style-sheet \"{2}\"  \"{0}\" \"{1}\"", newFRHTMLPath, newFrPdfPath, xslPath);
                 System.Diagnostics.Process.Start(options.PDFTool, processArgumentFr);
 
             }
@@ -256,11 +256,11 @@ namespace MergeHtml
             {
                 foreach (var imgNode in imageNodes)
                 {
-                    var path1 = imgNode.GetAttributeValue("src", null);
-                    if (path1 != null && path1.StartsWith("/documentation"))
-                        path1 = path1.Replace("/documentation", "");
-                    if (path1!=null)
-                        imgNode.SetAttributeValue("src", "file:///" + path+ ReplaceSpecialGermanCharactersForFilename(path1,false));
+                    var src = imgNode.GetAttributeValue("src", null);
+                    if (src != null && src.StartsWith("/documentation"))
+                        src = src.Replace("/documentation", "");
+                    if (src!=null)
+                        imgNode.SetAttributeValue("src", "file:///" + path+ ReplaceSpecialGermanCharactersForFilename(src,false));
                 }
             }
         }
@@ -273,57 +273,57 @@ namespace MergeHtml
         /// </summary>
         private static void CorrectHeadings(ref HtmlNode node)
         {
-            var headingNode6 = node.SelectNodes("//h6");
-            if (headingNode6 != null && headingNode6.Any())
+            var headingNodes = node.SelectNodes("//h6");
+            if (headingNodes != null && headingNodes.Any())
             {
-                foreach (var newNode in headingNode6.ToList())
+                foreach (var newNode in headingNodes.ToList())
                 {
                     newNode.Name = "h7";
                     newNode.EndNode.Name = "h7";
                 }
             }
             
-            headingNode6 = node.SelectNodes("//h5");
-            if (headingNode6 != null && headingNode6.Any())
+            headingNodes = node.SelectNodes("//h5");
+            if (headingNodes != null && headingNodes.Any())
             {
-                foreach (var newNode in headingNode6.ToList())
+                foreach (var newNode in headingNodes.ToList())
                 {
                     newNode.Name = "h6";
                     newNode.EndNode.Name = "h6";
                 }
             }
-            headingNode6 = node.SelectNodes("//h4");
-            if (headingNode6 != null && headingNode6.Any())
+            headingNodes = node.SelectNodes("//h4");
+            if (headingNodes != null && headingNodes.Any())
             {
-                foreach (var newNode in headingNode6.ToList())
+                foreach (var newNode in headingNodes.ToList())
                 {
                     newNode.Name = "h5";
                     newNode.EndNode.Name = "h5";
                 }
             }
-            headingNode6 = node.SelectNodes("//h3");
-            if (headingNode6 != null && headingNode6.Any())
+            headingNodes = node.SelectNodes("//h3");
+            if (headingNodes != null && headingNodes.Any())
             {
-                foreach (var newNode in headingNode6.ToList())
+                foreach (var newNode in headingNodes.ToList())
                 {
                     newNode.Name = "h4";
                     newNode.EndNode.Name = "h4";
                 }
             }
-            headingNode6 = node.SelectNodes("//h2");
-            if (headingNode6 != null && headingNode6.Any())
+            headingNodes = node.SelectNodes("//h2");
+            if (headingNodes != null && headingNodes.Any())
             {
-                foreach (var newNode in headingNode6.ToList())
+                foreach (var newNode in headingNodes.ToList())
                 {
                     newNode.Name = "h3";
                     newNode.EndNode.Name = "h3";
                 }
             }
 
-            headingNode6 = node.SelectNodes("//h1");
-            if (headingNode6 != null && headingNode6.Any())
+            headingNodes = node.SelectNodes("//h1");
+            if (headingNodes != null && headingNodes.Any())
             {
-                foreach (var newNode in headingNode6.ToList())
+                foreach (var newNode in headingNodes.ToList())
                 {
                     newNode.Name = "h2";
                     newNode.EndNode.Name = "h2";
@@ -383,10 +383,10 @@ namespace MergeHtml
 
         private static void RemoveMetaNodes(ref HtmlNode node)
         {
-            var linkNodes = node.SelectNodes("//meta");
-            if (linkNodes != null && linkNodes.Any())
+            var metaNodes = node.SelectNodes("//meta");
+            if (metaNodes != null && metaNodes.Any())
             {
-                foreach (var item in linkNodes)
+                foreach (var item in metaNodes)
                 {
                     item.ParentNode.RemoveChild(item);
                 }
@@ -407,11 +407,11 @@ namespace MergeHtml
             {
                 foreach (var anchorNode in anchorNodes)
                 {
-                    var path1 = anchorNode.GetAttributeValue("href", null);
-                    if (path1 != null && !path1.StartsWith("#") && !path1.Contains(":"))
+                    var href = anchorNode.GetAttributeValue("href", null);
+                    if (href != null && !href.StartsWith("#") && !href.Contains(":"))
                     {
-                        path1=path1.Split('?').First()??path1;
-                        anchorNode.SetAttributeValue("href", "#grafik_products"+ path1.Replace(".","").Replace("/","_"));
+                        href=href.Split('?').First()??href;
+                        anchorNode.SetAttributeValue("href", "#grafik_products"+ href.Replace(".","").Replace("/","_"));
                    }
                 }
             }
