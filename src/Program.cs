@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using CommandLine;
 using HtmlAgilityPack;
-using MergeHtml;
 using Newtonsoft.Json;               
 
 namespace MergeHtml
@@ -21,8 +20,7 @@ namespace MergeHtml
         {
 
             Options options = null;
-            var sentenceBuilder = CommandLine.Text.SentenceBuilder.Create();
-            var p = Parser.Default.ParseArguments<Options>(args)
+            Parser.Default.ParseArguments<Options>(args)
             .WithParsed(o => options = o);
 
             bool success = options != null;
@@ -360,9 +358,7 @@ namespace MergeHtml
             var styleNodes = node.SelectNodes("//style");
             if (styleNodes != null && styleNodes.Any())
             {
-                var test = styleNodes.ToList();
-
-                foreach (var item in test)
+                foreach (var item in styleNodes.ToList())
                 {
                     item.ParentNode.RemoveChild(item);
                 }
@@ -457,7 +453,7 @@ namespace MergeHtml
                     HtmlDocument startHtmlDocument = new HtmlDocument();
                     startHtmlDocument.Load(filePath);
 
-                    HtmlDocument docHTML = ExtractHtmlContent(startHtmlDocument, path);
+                    ExtractHtmlContent(startHtmlDocument, path);
                     HtmlNode pageContent = startHtmlDocument.DocumentNode.SelectSingleNode("//div[@id='pageContent']");
                     // The id has to produce the same string as the href rewrite in
                     // SetInternalLinks, or internal links will not resolve.
